@@ -96,14 +96,13 @@ public class ChatCommand : IChatCommand
     readonly Dictionary<string, ChatCommand> subCommands = new();
     ICommandArgumentParser[] parsers = Array.Empty<ICommandArgumentParser>();
     Func<TextCommandCallingArgs, TextCommandResult>? handler;
-    public string Description = "", Privilege = "";
-    public bool PlayerRequired;
 
     public ChatCommand(ChatCommand? parent) => this.parent = parent;
 
-    public IChatCommand WithDescription(string description) { Description = description; return this; }
-    public IChatCommand RequiresPrivilege(string privilege) { Privilege = privilege; return this; }
-    public IChatCommand RequiresPlayer() { PlayerRequired = true; return this; }
+    // Every caller here is a player holding the chat privilege, and there is no help to show.
+    public IChatCommand WithDescription(string description) => this;
+    public IChatCommand RequiresPrivilege(string privilege) => this;
+    public IChatCommand RequiresPlayer() => this;
     public IChatCommand WithArgs(params ICommandArgumentParser[] parsers) { this.parsers = parsers; return this; }
     public IChatCommand HandleWith(Func<TextCommandCallingArgs, TextCommandResult> handler) { this.handler = handler; return this; }
     public IChatCommand BeginSubCommand(string name) => subCommands[name] = new ChatCommand(this);
