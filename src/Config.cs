@@ -30,12 +30,12 @@ public class TraderWaypointsState
 {
     public TraderWaypointsConfig Config { get; set; } = new();
 
-    /// <summary>Long-packed block positions of spawners already marked by this mod
+    /// <summary>Per player UID, long-packed block positions of spawners already marked by this mod
     /// during the current world. Prevents re-adding every scan cycle while the
     /// player is nearby. The player can delete the waypoint and we keep the entry
     /// here, so the trader won't immediately reappear next scan.
     /// Use `/findtraders clear` to reset.</summary>
-    public List<long> MarkedSpawnerPositions { get; set; } = new();
+    public Dictionary<string, List<long>> MarkedSpawnerPositionsByPlayer { get; set; } = new();
 }
 
 public static class StateStore

@@ -12,7 +12,7 @@ using Vintagestory.GameContent;
 namespace TraderWaypoints;
 
 /// <summary>
-/// The server scans and owns the dedup set. The client only turns received packets into waypoints.
+/// The server scans and owns the per-player dedup sets. The client only turns received packets into waypoints.
 /// </summary>
 public class TraderWaypointsModSystem : ModSystem
 {
@@ -21,7 +21,7 @@ public class TraderWaypointsModSystem : ModSystem
     TraderWaypointsState state = null!;
     ICoreServerAPI? sapi;
     IServerNetworkChannel? sChannel;
-    HashSet<long> marked = new();
+    Dictionary<string, HashSet<long>> marked = new();
     bool stateDirty;
 
     public override void Start(ICoreAPI api)
@@ -37,9 +37,9 @@ public class TraderWaypointsModSystem : ModSystem
     {
         sapi = api;
         state = StateStore.Load(api);
-        // This is the working set. state.MarkedSpawnerPositions is only refreshed from it at flush
-        // time.
-        marked = new HashSet<long>(state.MarkedSpawnerPositions);
+        // This is the working set. state.MarkedSpawnerPositionsByPlayer is only refreshed from it at
+        // flush time.
+        marked = state.MarkedSpawnerPositionsByPlayer.ToDictionary(e => e.Key, e => new HashSet<long>(e.Value));
         sChannel = api.Network.GetChannel(ChannelName);
 
         // The interval is read once here, so changing it in the file needs a restart.
@@ -84,6 +84,7 @@ public class TraderWaypointsModSystem : ModSystem
         // r2 and dist2 only fit in an int for radius up to 46340.
         int r2 = radius * radius;
         int markedCount = 0;
+        if (!marked.TryGetValue(player.PlayerUID, out var playerMarked)) marked[player.PlayerUID] = playerMarked = new();
 
         for (int dx = -chunkRadius; dx <= chunkRadius; dx++)
         for (int dz = -chunkRadius; dz <= chunkRadius; dz++)
@@ -113,7 +114,7 @@ public class TraderWaypointsModSystem : ModSystem
 
                 long packed = PackPos(pos);
                 // Commands pass forceReadd, so known spawners are resent. Auto-scan skips them.
-                if (!forceReadd && marked.Contains(packed)) continue;
+                if (!forceReadd && playerMarked.Contains(packed)) continue;
 
                 string traderCode = entities.First(IsTraderEntityCode);
                 string profession = ExtractProfession(traderCode);
@@ -125,10 +126,11 @@ public class TraderWaypointsModSystem : ModSystem
                     Y = pos.InternalY + 1,
                     Z = pos.Z + 0.5,
                     Profession = profession,
+                    Pinned = state.Config.Pinned,
                 };
                 sChannel?.SendPacket(packet, player);
 
-                if (marked.Add(packed)) stateDirty = true;
+                if (playerMarked.Add(packed)) stateDirty = true;
                 // Under forceReadd this also counts resent spawners, so it is packets sent, not
                 // new entries.
                 markedCount++;
@@ -139,10 +141,10 @@ public class TraderWaypointsModSystem : ModSystem
 
     static bool IsTraderEntityCode(string code)
     {
-        // Any namespace before ':' is ignored, so "trader-" entities from any domain match.
+        // Any namespace before ':' is ignored, so "trader-…" and "…-trader-…" entities from any domain match.
         int colon = code.IndexOf(':');
         string path = colon >= 0 ? code[(colon + 1)..] : code;
-        return path.StartsWith("trader-");
+        return path.StartsWith("trader-") || path.Contains("-trader-");
     }
 
     static string ExtractProfession(string code)
@@ -193,7 +195,7 @@ public class TraderWaypointsModSystem : ModSystem
                 .HandleWith(args =>
                 {
                     int radius = (int)args[0];
-                    if (radius <= 0) return TextCommandResult.Error("Radius must be positive.");
+                    if (radius <= 0 || radius > 5000) return TextCommandResult.Error("Radius must be from 1 to 5000.");
                     var p = (IServerPlayer)args.Caller.Player;
                     int n = ScanForPlayer(p, radius, forceReadd: true);
                     return TextCommandResult.Success($"Marked {n} trader(s) within {radius} blocks.");
@@ -230,7 +232,7 @@ public class TraderWaypointsModSystem : ModSystem
     void FlushIfDirty()
     {
         if (!stateDirty || sapi == null) return;
-        state.MarkedSpawnerPositions = marked.ToList();
+        state.MarkedSpawnerPositionsByPlayer = marked.ToDictionary(e => e.Key, e => e.Value.ToList());
         StateStore.Save(sapi, state);
         stateDirty = false;
     }
@@ -258,7 +260,7 @@ public class TraderWaypointsModSystem : ModSystem
             CultureInfo.InvariantCulture,
             "/waypoint addati {0} ={1:0} ={2:0} ={3:0} {4} {5} {6}",
             style.Icon, packet.X, packet.Y, packet.Z,
-            "false", style.Color, title
+            packet.Pinned ? "true" : "false", style.Color, title
         );
 
         // This is sent as the player's own chat command, so the server runs it under that player's
@@ -278,4 +280,5 @@ public class TraderFoundPacket
     [ProtoMember(2)] public double Y;
     [ProtoMember(3)] public double Z;
     [ProtoMember(4)] public string Profession = "";
+    [ProtoMember(5)] public bool Pinned;
 }

@@ -41,6 +41,7 @@ namespace Vintagestory.API.Common
 
     public interface IPlayer
     {
+        string PlayerUID { get; }
         Entity Entity { get; }
     }
 

@@ -15,6 +15,8 @@ public class ServerPlayer : IServerPlayer
 {
     public ServerPlayer(string playerName) => PlayerName = playerName;
     public string PlayerName { get; }
+    /// <summary>The stand-in has no accounts: a player's UID is its name.</summary>
+    public string PlayerUID => PlayerName;
     public Entity Entity { get; } = new();
     public ClientCoreAPI? Client;
 }

@@ -24,15 +24,21 @@ public class ModTests : IDisposable
     void Start()
     {
         server = new ServerCoreAPI(dir, "world");
-        player = new ServerPlayer("P") { Entity = { Pos = { Y = 100 } } };
-        server.Players.Add(player);
         var serverMod = new TraderWaypointsModSystem();
         serverMod.Start(server);
         serverMod.StartServerSide(server);
-        var client = new ClientCoreAPI(server, player);
+        player = Join("P");
+    }
+
+    ServerPlayer Join(string name)
+    {
+        var joined = new ServerPlayer(name) { Entity = { Pos = { Y = 100 } } };
+        server.Players.Add(joined);
+        var client = new ClientCoreAPI(server, joined);
         var clientMod = new TraderWaypointsModSystem();
         clientMod.Start(client);
         clientMod.StartClientSide(client);
+        return joined;
     }
 
     void Place(int x, int y, int z, params string[] codes) => server.PlaceSpawner(new BlockPos(x, y, z), codes);
@@ -64,14 +70,15 @@ public class ModTests : IDisposable
     }
 
     [Fact]
-    public void AutoScanSendsNewSpawnerOnceAfterInterval()
+    public void AutoScanSendsNewSpawnerOnceToEachPlayerAfterInterval()
     {
         Start();
+        Join("Q");
         Place(10, 99, 20, "game:trader-male-agriculture");
         server.Tick(1999);
         Assert.Equal(0, Waypoints());
         server.Tick(1);
-        Assert.Equal(1, Waypoints());
+        Assert.Equal(2, Waypoints());
         server.Tick(2000);
         Assert.Equal(0, Waypoints());
     }
@@ -89,14 +96,14 @@ public class ModTests : IDisposable
     }
 
     [Fact]
-    public void RadiusScansWithGivenRadiusAndRefusesNonPositive()
+    public void RadiusScansWithGivenRadiusAndRefusesNonPositiveOrTooLarge()
     {
         Start();
         Place(600, 100, 0, "game:trader-male-agriculture");
         Assert.Equal("Marked 0 trader(s) within 500 blocks.", Run("/findtraders"));
         Assert.Equal("Marked 1 trader(s) within 700 blocks.", Run("/findtraders radius 700"));
-        var refused = server.ExecuteCommand(player, "/findtraders radius 0");
-        Assert.Equal(EnumCommandStatus.Error, refused.Status);
+        foreach (string radius in new[] { "0", "50000" })
+            Assert.Equal(EnumCommandStatus.Error, server.ExecuteCommand(player, "/findtraders radius " + radius).Status);
     }
 
     [Fact]
@@ -164,6 +171,7 @@ public class ModTests : IDisposable
     [InlineData("game:trader-male-clothing", "Trader: Clothing")]
     [InlineData("trader-male-clothing", "Trader: Clothing")]
     [InlineData("game:trader-clothing", "Trader: Trader")]
+    [InlineData("game:humanoid-trader-agriculture", "Trader: Agriculture")]
     [InlineData("game:wolf-male", null)]
     [InlineData("game:wolf-male|game:trader-male-artisan|game:trader-male-clothing", "Trader: Artisan")]
     public void TraderCodesAndTheirProfession(string codes, string? title)
