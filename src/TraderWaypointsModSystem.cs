@@ -166,8 +166,8 @@ public class TraderWaypointsModSystem : ModSystem
         const long YMask = (1L << 21) - 1L;
         const long ZMask = (1L << 21) - 1L;
         long x = pos.X & XMask;
-        long y = ((long)pos.InternalY & YMask) << 21;
-        long z = ((long)pos.Z & ZMask) << 42;
+        long y = (pos.InternalY & YMask) << 21;
+        long z = (pos.Z & ZMask) << 42;
         return x | y | z;
     }
 
