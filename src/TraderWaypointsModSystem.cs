@@ -99,8 +99,7 @@ public class TraderWaypointsModSystem : ModSystem
             {
                 if (entry.Value is not BlockEntitySpawner spawner) continue;
 
-                var spawnerData = spawner.Data;
-                var entities = spawnerData?.EntityCodes;
+                var entities = spawner.Data?.EntityCodes;
                 if (entities == null || entities.Length == 0) continue;
                 // Any trader code qualifies the spawner. The first trader code decides the
                 // profession.
