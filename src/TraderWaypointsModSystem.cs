@@ -68,7 +68,7 @@ public class TraderWaypointsModSystem : ModSystem
         }
     }
 
-    /// <returns>Number of NEW traders marked (for chat feedback).</returns>
+    /// <returns>Number of traders sent (for chat feedback).</returns>
     int ScanForPlayer(IServerPlayer player, int radius, bool forceReadd)
     {
         if (sapi == null || player.Entity == null) return 0;
